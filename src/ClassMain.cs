@@ -39,6 +39,7 @@ namespace LaddieCon
         static void Main(string[] args)
         {
             try {
+                ShowHeader();
                 // Defaults hold unless an argument overrides them; with no arguments the tool
                 // serves COM1 in serial mode.
                 Config = new Config();
