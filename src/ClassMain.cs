@@ -244,9 +244,8 @@ namespace LaddieCon
             // January 1970.
             DateTime dt = new DateTime(1970, 1, 1, 0, 0, 0);
             dt = dt.AddSeconds(secondsSince1970);
-            // Only whole hours of the local offset are added, so zones with a half-hour offset
-            // come out 30 minutes off.
-            dt = dt.AddHours(TimeZone.CurrentTimeZone.GetUtcOffset(dt).Hours);
+            // The whole local offset, minutes included, is added.
+            dt = dt.Add(TimeZone.CurrentTimeZone.GetUtcOffset(dt));
             return dt;
         }
         #endregion
