@@ -28,7 +28,7 @@ namespace LaddieCon
             Console.WriteLine("Opening {0}", ComPort);
             _conn = new SerialPort(ComPort, 
                 ClassMain.Config.BaudRate,
-                System.IO.Ports.Parity.None,
+                Parity.None,
                 8,
                 StopBits.One
                 ) {
@@ -37,8 +37,7 @@ namespace LaddieCon
                     RtsEnable = true,
             };
             _conn.Open();
-            // -1 is SerialPort.InfiniteTimeout, so Read blocks until at least one byte arrives.
-            _conn.ReadTimeout = -1;
+            _conn.ReadTimeout = SerialPort.InfiniteTimeout;
             return 0;
         }
 
