@@ -18,7 +18,7 @@ namespace LaddieCon
             switch (Config.CommMode) {
                 case CommMode.SerialMode:
                     _tpdd = new Tpdd(
-                            Config.Win32Mode ? (ILaddieIo)new LaddieIoWin32() : new LaddieIo(),
+                            Config.Win32Mode ? new LaddieIoWin32() : new LaddieIo(),
                             Config);
                     break;
                 case CommMode.TcpMode:
@@ -79,8 +79,7 @@ namespace LaddieCon
                 if (Config.Win32Mode)
                     Console.WriteLine("NATIVE WIN32 SERIAL API MODE");
 
-                ClassMain tpdd = new ClassMain();
-                tpdd.Run();
+                new ClassMain().Run();
             }
             catch (Exception ex) {
                 // Every startup or runtime failure ends here, so the process exits normally after
